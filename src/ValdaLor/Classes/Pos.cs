@@ -41,8 +41,8 @@ namespace ValdaLor.Classes
         System.Windows.Forms.Timer Tmr;
         FileSystemWatcher PosFolderWatcher;
         FileSystemWatcher SadadFolderWatcher;
-        private string SadaBaseDir = "";
-        private string wDir = "";
+        private string SadaBaseDir = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "pos", "sadad", "request");
+        private string wDir = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "pos", "sadad", "response");
         public delegate void ResultReceivedHandler(string res);
         public event ResultReceivedHandler ResultReceived;
         public Pos() : this(0, "") { }
@@ -125,10 +125,7 @@ namespace ValdaLor.Classes
             int p = res.IndexOf("<description>");
             if (p >= 0)
             {
-                // The offset is 5 although the opening tag is 13 characters long, so the returned
-                // text begins with the last eight characters of the tag, "ription>", ahead of the
-                // description body.
-                res = res.Substring(p + 5);
+                res = res.Substring(p + "<description>".Length);
                 int q = res.IndexOf("</description>");
                 if (q >= 0)
                     res = res.Substring(0, q);
@@ -192,12 +189,12 @@ namespace ValdaLor.Classes
                     // Each helper program keeps its own counter, and both produce the same names,
                     // so the two methods can end up writing to the same file.
                     FileCounter1 = (FileCounter1 + 1) % 10;
-                    this.PosMethodSadadExe(price, @"pos\ipceasypay\PCPOS.exe");
+                    this.PosMethodSadadExe(price, "pos/ipceasypay/PCPOS.exe");
                     break;
                 case 3:
                     OutputFile = string.Format("PosResult0{0}.xml", FileCounter2);
                     FileCounter2 = (FileCounter2 + 1) % 10;
-                    this.PosMethodSadadExe(price, @"pos\sadadv2\easypay.exe");
+                    this.PosMethodSadadExe(price, "pos/sadadv2/easypay.exe");
                     break;
                 default:
                     HandlePosResultReceived("نحوه کنترل پوز را انتخاب کنید");
@@ -538,7 +535,7 @@ namespace ValdaLor.Classes
                 };
                 this.SadadFolderWatcher.Changed += this.SadadResultReceived;
                 string o = "<request><amount>" + price.ToString();
-                if (this.ConType == 1)
+                if (this.ConType == 3)
                 {
                     o += "</amount><connTyp>TCPIP</connTyp>";
                     string[] ip = getIpPort(IP);
@@ -561,7 +558,7 @@ namespace ValdaLor.Classes
                 }
                 // The request is written to SadaBaseDir; the helper there is expected to answer in
                 // wDir.
-                StreamWriter writer = new StreamWriter(this.SadaBaseDir + @"\" + s);
+                StreamWriter writer = new StreamWriter(Path.Combine(this.SadaBaseDir, s));
                 writer.Write(o);
                 writer.Close();
             });
@@ -610,7 +607,7 @@ namespace ValdaLor.Classes
             this.Tmr.Start();
             if (this.ConType == 1)
             {
-                this._BCTS.set_TransportKind(TerminalClient.TransportKind.Tcp);
+                this._BCTS.set_TransportKind(TerminalClient.TransportKind.Network);
                 string[] ip = getIpPort(IP);
                 if (ip.Length > 1)
                 {
@@ -628,8 +625,7 @@ namespace ValdaLor.Classes
                 this._BCTS.set_TransportKind(TerminalClient.TransportKind.Serial);
                 this._BCTS.set_PortName(this.Com);
             }
-            // The price is passed through set_DeviceId.
-            this._BCTS.set_DeviceId(price.ToString());
+            this._BCTS.set_Amount(price.ToString());
             Thread method = new Thread(() =>
             {
                 // A negative price only tests the link and reports the outcome directly; a sale
@@ -648,9 +644,9 @@ namespace ValdaLor.Classes
         }
         private void OnBCTS(string incomingMessage)
         {
-            // If parsing fails, TryParse sets r to 0, not -2, so -2 is never passed on.
             int r = -2;
-            int.TryParse(this._BCTS.get_Reply().GetTrxnResp(), out r);
+            if (!int.TryParse(this._BCTS.get_Reply().GetTrxnResp(), out r))
+                r = -2;
             this.HandlePosResultReceived(this._BCTS.get_Reply().ResponseText(r));
         }
         private void PosTypeMellat(double price)

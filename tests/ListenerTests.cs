@@ -1,0 +1,26 @@
+using Xunit;
+
+namespace ValdaLor.Tests
+{
+    public class ListenerTests
+    {
+        [Fact]
+        public void TheTerminalAsksForTheTitleAndAPayment()
+        {
+            // The port in the IP is the program's listen port, taken up by the first payment.
+            using (Running.Terminal(8888))
+            using (Running pos = Running.Program("2", "1", "1", "127.0.0.1:17001", ""))
+            {
+                pos.Send("5000");
+                pos.Expect("تراکنش با موفقیت انجام شد approved");
+                foreach (string amount in new[] { "5000", "20000" })
+                {
+                    using (Running inquiry = new Running(Running.TerminalDir, "PosTerminal.exe", "inquiry", "127.0.0.1:17001", amount))
+                        inquiry.Expect("title: مبلغ 3 6");
+                    pos.Expect("در ارتباط با پوز مشکل پیش آمده است و دستگاه به برنامه درخواست پرداخت127.0.0.1 حاوی داده های زیر ارسال کرده است" + amount);
+                    pos.Expect(amount == "5000" ? "تراکنش با موفقیت انجام شد approved" : "در ارتباط با پوز مشکل پیش آمده استinsufficient balance");
+                }
+            }
+        }
+    }
+}

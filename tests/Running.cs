@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using Xunit;
+
+// The programs listen on fixed ports (the listener and PCPos's default terminal port), so one test
+// runs at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValdaLor.Tests
+{
+    /// <summary>
+    /// A program of the build started under Mono in its own folder, its output read line by line.
+    /// </summary>
+    sealed class Running : IDisposable
+    {
+        public static readonly string ProgramDir = Folder("ProgramDir");
+        public static readonly string TerminalDir = Folder("TerminalDir");
+        private readonly Process process;
+        private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+
+        public Running(string dir, string exe, params string[] args)
+        {
+            this.process = new Process()
+            {
+                StartInfo = new ProcessStartInfo("mono", exe + " " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+                {
+                    WorkingDirectory = dir,
+                    UseShellExecute = false,
+                    RedirectStandardInput = true,
+                    RedirectStandardOutput = true,
+                    StandardOutputEncoding = Encoding.UTF8
+                }
+            };
+            this.process.OutputDataReceived += (s, e) => { if (e.Data != null) this.lines.Add(e.Data); };
+            this.process.Start();
+            this.process.BeginOutputReadLine();
+        }
+
+        /// <summary>The program with the Pos settings DeviceID MethodID ConType IP Com.</summary>
+        public static Running Program(params string[] settings)
+        {
+            return new Running(ProgramDir, "ValdaLor.exe", settings);
+        }
+
+        /// <summary>The stand-in terminal on 127.0.0.1:port with a balance of 10000.</summary>
+        public static Running Terminal(int port)
+        {
+            Running terminal = new Running(TerminalDir, "PosTerminal.exe", port.ToString(), "10000");
+            terminal.Expect("listening");
+            return terminal;
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Send(string line)
+        {
+            this.process.StandardInput.WriteLine(line);
+        }
+
+        /// <summary>Reads on to the first line that starts with text.</summary>
+        public void Expect(string text, int seconds = 20)
+        {
+            StringBuilder seen = new StringBuilder();
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            string line;
+            while (this.lines.TryTake(out line, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+            {
+                if (line.StartsWith(text))
+                    return;
+                seen.AppendLine(line);
+            }
+            Assert.Fail("No line starts with \"" + text + "\"; seen:\n" + seen);
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                this.process.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+            }
+            this.process.Dispose();
+        }
+
+        private static string Folder(string key)
+        {
+            return typeof(Running).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value;
+        }
+    }
+}
