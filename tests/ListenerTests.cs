@@ -16,9 +16,10 @@ namespace ValdaLor.Tests
                 foreach (string amount in new[] { "5000", "20000" })
                 {
                     using (Running inquiry = new Running(Running.TerminalDir, "PosTerminal.exe", "inquiry", "127.0.0.1:17001", amount))
-                        inquiry.Expect("title: مبلغ 3 6");
-                    pos.Expect("در ارتباط با پوز مشکل پیش آمده است و دستگاه به برنامه درخواست پرداخت127.0.0.1 حاوی داده های زیر ارسال کرده است" + amount);
-                    pos.Expect(amount == "5000" ? "تراکنش با موفقیت انجام شد approved" : "در ارتباط با پوز مشکل پیش آمده استinsufficient balance");
+                        inquiry.ExpectEach(20, "title: مبلغ 3 6", "inquiry sent: " + amount);
+                    // Pos starts the payment before it reports the inquiry, so either may come first.
+                    pos.ExpectEach(20, "در ارتباط با پوز مشکل پیش آمده است و دستگاه به برنامه درخواست پرداخت127.0.0.1 حاوی داده های زیر ارسال کرده است" + amount,
+                        amount == "5000" ? "تراکنش با موفقیت انجام شد approved" : "در ارتباط با پوز مشکل پیش آمده استinsufficient balance");
                 }
             }
         }

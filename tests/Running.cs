@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 // The programs listen on fixed ports (the listener and PCPos's default terminal port), so one test
@@ -34,12 +37,14 @@ namespace ValdaLor.Tests
                     UseShellExecute = false,
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true,
+                    RedirectStandardError = true,
                     StandardOutputEncoding = Encoding.UTF8
                 }
             };
-            this.process.OutputDataReceived += (s, e) => { if (e.Data != null) this.lines.Add(e.Data); };
             this.process.Start();
-            this.process.BeginOutputReadLine();
+            // Threads of their own, not the thread pool's, so that a busy pool delays no line.
+            this.Read(this.process.StandardOutput, "");
+            this.Read(this.process.StandardError, "stderr: ");
         }
 
         /// <summary>The program with the Pos settings DeviceID MethodID ConType IP Com.</summary>
@@ -73,16 +78,23 @@ namespace ValdaLor.Tests
         /// <summary>Reads on to the first line that starts with text.</summary>
         public void Expect(string text, int seconds = 20)
         {
+            this.ExpectEach(seconds, text);
+        }
+
+        /// <summary>Reads on until a line has started with each of the texts, in any order.</summary>
+        public void ExpectEach(int seconds, params string[] texts)
+        {
+            List<string> missing = texts.ToList();
             StringBuilder seen = new StringBuilder();
             DateTime end = DateTime.Now.AddSeconds(seconds);
             string line;
-            while (this.lines.TryTake(out line, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+            while (missing.Count > 0 && this.lines.TryTake(out line, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
             {
-                if (line.StartsWith(text))
-                    return;
                 seen.AppendLine(line);
+                missing.RemoveAll(text => line.StartsWith(text));
             }
-            Assert.Fail("No line starts with \"" + text + "\"; seen:\n" + seen);
+            if (missing.Count > 0)
+                Assert.Fail("No line starts with \"" + missing[0] + "\"; seen:\n" + seen);
         }
 
         public void Dispose()
@@ -95,6 +107,16 @@ namespace ValdaLor.Tests
             {
             }
             this.process.Dispose();
+        }
+
+        private void Read(StreamReader reader, string prefix)
+        {
+            new Thread(() =>
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                    this.lines.Add(prefix + line);
+            }) { IsBackground = true }.Start();
         }
 
         private static string Folder(string key)

@@ -23,6 +23,7 @@ namespace ValdaLor
             pos.Com = args[4];
             pos.ResultReceived += res => Console.WriteLine(res);
             SynchronizationContext ui = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(ui);
             new Thread(() =>
             {
                 string line;

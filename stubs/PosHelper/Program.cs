@@ -26,6 +26,9 @@ namespace PosHelper
                 return;
             }
             bool lan = args[3] == "1" || args[3] == "3";
+            // A file left from an earlier run is removed first, so that the result file shows up
+            // whole and not as an emptied old one.
+            File.Delete(args[7]);
             new XElement("result", new XElement("description", Sale(lan ? args[4] : null, args[5], args[6]))).Save(args[7]);
         }
 

@@ -95,6 +95,7 @@ namespace PosTerminal
                 Dictionary<string, string> title = JsonConvert.DeserializeObject<Dictionary<string, string>>(reader.ReadLine());
                 Console.WriteLine("title: " + title["Title"] + " " + title["MinimumCharacter"] + " " + title["MaximumCharacter"]);
                 writer.WriteLine(JsonConvert.SerializeObject(new Dictionary<string, string> { { "msgType", "inquiry" }, { "data", amount } }));
+                Console.WriteLine("inquiry sent: " + amount);
             }
         }
     }

@@ -39,6 +39,7 @@ namespace ValdaLor.Classes
         PCPos _PCPOS;
         TerminalClient _BCTS;
         System.Windows.Forms.Timer Tmr;
+        SynchronizationContext UiContext;
         FileSystemWatcher PosFolderWatcher;
         FileSystemWatcher SadadFolderWatcher;
         private string SadaBaseDir = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "pos", "sadad", "request");
@@ -104,7 +105,7 @@ namespace ValdaLor.Classes
             // Every outcome, whether a success, an error or the timer's own timeout, passes
             // through here, so the timeout timer is stopped before listeners run and a late result
             // cannot be followed by a second timeout report.
-            this.Tmr.Stop();
+            this.StopTimer();
             if (this.ResultReceived != null)
             {
                 // An empty or null response is forwarded as an empty string without parsing; with
@@ -116,6 +117,17 @@ namespace ValdaLor.Classes
                 }
                 this.ResultReceived(getPosResult(res));
             }
+        }
+        /// <summary>
+        /// Tmr belongs to the message-loop thread that PosSend runs on, so a result that arrives on
+        /// a worker thread stops it there.
+        /// </summary>
+        private void StopTimer()
+        {
+            if (this.UiContext != null && SynchronizationContext.Current != this.UiContext)
+                this.UiContext.Send(_ => this.Tmr.Stop(), null);
+            else
+                this.Tmr.Stop();
         }
         private string getPosResult(string res)
         {
@@ -138,6 +150,7 @@ namespace ValdaLor.Classes
         }
         public void PosSend(double price)
         {
+            this.UiContext = SynchronizationContext.Current;
             // Connection types 1 and 3 need an IP and types 2 and 4 need a COM port; the check
             // stops before any device code runs and reports the reason through the normal result
             // path.
@@ -292,7 +305,7 @@ namespace ValdaLor.Classes
             }
             finally
             {
-                this.Tmr.Stop();
+                this.StopTimer();
                 this.HandlePosResultReceived(res);
                 try
                 {
@@ -566,7 +579,7 @@ namespace ValdaLor.Classes
         }
         private void SadadResultReceived(object sender, FileSystemEventArgs e)
         {
-            this.Tmr.Stop();
+            this.StopTimer();
             try
             {
                 string r;

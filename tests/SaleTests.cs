@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -7,29 +8,30 @@ using Xunit;
 
 namespace ValdaLor.Tests
 {
-    public class DirectSaleTests
+    public class SaleTests
     {
         private const string Success = "تراکنش با موفقیت انجام شد";
         private const string LinkError = "در ارتباط با پوز مشکل پیش آمده است";
 
-        [Fact]
-        public void Device1SellsAndTestsTheConnection()
+        /// <summary>The terminal's balance is 10000: 5000 is approved and 20000 declined.</summary>
+        [Theory]
+        [InlineData("1", "1", "1", "approved", "insufficient balance")]
+        [InlineData("3", "1", "1", Success, "مانده حساب کافی نیست")]
+        [InlineData("3", "1", "3", Success, "مانده حساب کافی نیست")]
+        [InlineData("4", "1", "1", Success, "تراکنش ناموفق بود، کد پاسخ پوز: 51")]
+        [InlineData("5", "1", "1", "approved", "insufficient balance")]
+        [InlineData("1", "2", "1", "approved", "insufficient balance")]
+        [InlineData("1", "3", "1", "approved", "insufficient balance")]
+        public void SalesAreApprovedUpToTheBalance(string deviceId, string methodId, string conType, string approved, string declined)
         {
             int port = Running.FreePort();
             using (Running.Terminal(port))
-            using (Running pos = Running.Program("1", "1", "1", "127.0.0.1:" + port, ""))
+            using (Running pos = Running.Program(deviceId, methodId, conType, "127.0.0.1:" + port, ""))
             {
                 pos.Send("5000");
-                pos.Expect("approved");
+                pos.Expect(approved);
                 pos.Send("20000");
-                pos.Expect("insufficient balance");
-                pos.Send("-1");
-                pos.Expect("connected");
-            }
-            using (Running pos = Running.Program("1", "1", "1", "127.0.0.1:" + port, ""))
-            {
-                pos.Send("-1");
-                pos.Expect("not connected");
+                pos.Expect(declined);
             }
         }
 
@@ -47,48 +49,50 @@ namespace ValdaLor.Tests
             }
         }
 
-        [Theory]
-        [InlineData("1")]
-        [InlineData("3")]
-        public void Device3ShowsTheLokiTexts(string conType)
+        [Fact]
+        public void Device4SellsThroughRequestFiles()
         {
             int port = Running.FreePort();
+            string folder = Path.Combine(Running.ProgramDir, "pos", "sadad");
             using (Running.Terminal(port))
-            using (Running pos = Running.Program("3", "1", conType, "127.0.0.1:" + port, ""))
+            using (Running service = new Running(Running.ProgramDir, "pos/sadadv2/easypay.exe", Path.Combine(folder, "request"), Path.Combine(folder, "response")))
+            using (Running pos = Running.Program("4", "1", "3", "127.0.0.1:" + port, ""))
             {
+                service.Expect("watching");
                 pos.Send("5000");
                 pos.Expect(Success);
                 pos.Send("20000");
-                pos.Expect("مانده حساب کافی نیست");
+                pos.Expect("insufficient balance");
             }
         }
 
         [Fact]
-        public void Device3JsonWithNothingListeningGivesTheGenericError()
+        public void Device1TestsTheConnection()
         {
-            using (Running pos = Running.Program("3", "1", "3", "127.0.0.1:" + Running.FreePort(), ""))
+            int port = Running.FreePort();
+            using (Running pos = Running.Program("1", "1", "1", "127.0.0.1:" + port, ""))
             {
-                pos.Send("5000");
-                pos.Expect(LinkError);
+                pos.Send("-1");
+                pos.Expect("not connected");
+                using (Running.Terminal(port))
+                {
+                    pos.Send("-1");
+                    pos.Expect("connected");
+                }
             }
         }
 
         [Fact]
-        public void Device4SellsThroughTerminalClient()
+        public void Device4TestsTheConnectionAndTimesOut()
         {
             int port = Running.FreePort();
-            using (Running.Terminal(port))
             using (Running pos = Running.Program("4", "1", "1", "127.0.0.1:" + port, ""))
             {
-                pos.Send("5000");
-                pos.Expect(Success);
-                pos.Send("20000");
-                pos.Expect("تراکنش ناموفق بود، کد پاسخ پوز: 51");
-                pos.Send("-5");
-                pos.Expect(Success);
-            }
-            using (Running pos = Running.Program("4", "1", "1", "127.0.0.1:" + port, ""))
-            {
+                using (Running.Terminal(port))
+                {
+                    pos.Send("-5");
+                    pos.Expect(Success);
+                }
                 pos.Send("5000");
                 pos.Expect(LinkError, 75);
             }
@@ -117,16 +121,12 @@ namespace ValdaLor.Tests
         }
 
         [Fact]
-        public void Device5SellsThroughPcPosBusiness()
+        public void Device3JsonWithNothingListeningGivesTheGenericError()
         {
-            int port = Running.FreePort();
-            using (Running.Terminal(port))
-            using (Running pos = Running.Program("5", "1", "1", "127.0.0.1:" + port, ""))
+            using (Running pos = Running.Program("3", "1", "3", "127.0.0.1:" + Running.FreePort(), ""))
             {
                 pos.Send("5000");
-                pos.Expect("approved");
-                pos.Send("20000");
-                pos.Expect("insufficient balance");
+                pos.Expect(LinkError);
             }
         }
 
