@@ -46,7 +46,6 @@ namespace PosInterface
 
     public class PCPos
     {
-        private const int DefaultPort = 8888;
         // The handler that takes each listen port's requests: the newest one given for that port.
         private static readonly Dictionary<int, ITransactionDoneHandler> Handlers = new Dictionary<int, ITransactionDoneHandler>();
         private readonly int listenPort;
@@ -134,7 +133,7 @@ namespace PosInterface
             {
                 try
                 {
-                    Dictionary<string, string> reply = TerminalLink.Sale(this.lan, DefaultPort, this.com, this.baudRate, 60000, amount);
+                    Dictionary<string, string> reply = TerminalLink.Sale(this.lan, TerminalLink.DefaultPort, this.com, this.baudRate, 60000, amount);
                     if (reply["resCode"] == "100")
                         handler.OnTransactionDone(new TransactionResult(reply["resMsg"]));
                     else

@@ -21,7 +21,6 @@ namespace SSP1126.PcPos.BaseClasses
 
     public class PcPosFactory
     {
-        private const int DefaultPort = 8888;
         private string lan;
         private string com;
 
@@ -50,7 +49,7 @@ namespace SSP1126.PcPos.BaseClasses
             string description;
             try
             {
-                TerminalLink.Open(this.lan, DefaultPort, this.com, 9600, 60000).Close();
+                TerminalLink.Open(this.lan, TerminalLink.DefaultPort, this.com, 9600, 60000).Close();
                 description = "connected";
             }
             catch (Exception ex)
@@ -65,7 +64,7 @@ namespace SSP1126.PcPos.BaseClasses
             string description;
             try
             {
-                description = TerminalLink.Sale(this.lan, DefaultPort, this.com, 9600, 60000, amount)["resMsg"];
+                description = TerminalLink.Sale(this.lan, TerminalLink.DefaultPort, this.com, 9600, 60000, amount)["resMsg"];
             }
             catch (Exception ex)
             {

@@ -11,6 +11,9 @@ namespace VendorSdks
 {
     internal static class TerminalLink
     {
+        /// <summary>The terminal's port where an SDK is given only its host.</summary>
+        public const int DefaultPort = 8888;
+
         /// <summary>
         /// Connects to the terminal at "host[:port]", where defaultPort stands for a missing port,
         /// or opens the serial port comPort when it is given.
