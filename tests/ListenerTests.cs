@@ -13,6 +13,9 @@ namespace ValdaLor.Tests
             {
                 pos.Send("5000");
                 pos.Expect("تراکنش با موفقیت انجام شد approved");
+                // A second payment keeps the listener on that port and binds it no second time.
+                pos.Send("5000");
+                Assert.DoesNotContain("held elsewhere", pos.Expect("تراکنش با موفقیت انجام شد approved"));
                 foreach (string amount in new[] { "5000", "20000" })
                 {
                     using (Running inquiry = new Running(Running.TerminalDir, "PosTerminal.exe", "inquiry", "127.0.0.1:17001", amount))

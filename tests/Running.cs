@@ -75,14 +75,14 @@ namespace ValdaLor.Tests
             this.process.StandardInput.WriteLine(line);
         }
 
-        /// <summary>Reads on to the first line that starts with text.</summary>
-        public void Expect(string text, int seconds = 20)
+        /// <summary>Reads on to the first line that starts with text; returns the lines read.</summary>
+        public string Expect(string text, int seconds = 20)
         {
-            this.ExpectEach(seconds, text);
+            return this.ExpectEach(seconds, text);
         }
 
         /// <summary>Reads on until a line has started with each of the texts, in any order.</summary>
-        public void ExpectEach(int seconds, params string[] texts)
+        public string ExpectEach(int seconds, params string[] texts)
         {
             List<string> missing = texts.ToList();
             StringBuilder seen = new StringBuilder();
@@ -95,6 +95,7 @@ namespace ValdaLor.Tests
             }
             if (missing.Count > 0)
                 Assert.Fail("No line starts with \"" + missing[0] + "\"; seen:\n" + seen);
+            return seen.ToString();
         }
 
         public void Dispose()

@@ -12,6 +12,7 @@ namespace ValdaLor.Tests
     {
         private const string Success = "تراکنش با موفقیت انجام شد";
         private const string LinkError = "در ارتباط با پوز مشکل پیش آمده است";
+        private const string NoAnswer = "پاسخی از دستگاه دریافت نشد";
 
         /// <summary>The terminal's balance is 10000: 5000 is approved and 20000 declined.</summary>
         [Theory]
@@ -50,6 +51,26 @@ namespace ValdaLor.Tests
         }
 
         [Fact]
+        public void HelperResultsComeOnceWhenTheFileNamesComeRound()
+        {
+            int port = Running.FreePort();
+            using (Running.Terminal(port))
+            using (Running pos = Running.Program("1", "2", "1", "127.0.0.1:" + port, ""))
+            {
+                for (int i = 0; i < 10; i++)
+                {
+                    pos.Send("5000");
+                    pos.Expect("approved");
+                }
+                // The result file names come round after ten payments; the eleventh result comes once.
+                pos.Send("20000");
+                pos.Expect("insufficient balance");
+                pos.Send("5000");
+                Assert.StartsWith("approved", pos.Expect("approved"));
+            }
+        }
+
+        [Fact]
         public void Device4SellsThroughRequestFiles()
         {
             int port = Running.FreePort();
@@ -83,7 +104,7 @@ namespace ValdaLor.Tests
         }
 
         [Fact]
-        public void Device4TestsTheConnectionAndTimesOut()
+        public void Device4TestsTheConnectionAndReportsALostTerminal()
         {
             int port = Running.FreePort();
             using (Running pos = Running.Program("4", "1", "1", "127.0.0.1:" + port, ""))
@@ -94,20 +115,23 @@ namespace ValdaLor.Tests
                     pos.Expect(Success);
                 }
                 pos.Send("5000");
-                pos.Expect(LinkError, 75);
+                pos.Expect(NoAnswer);
             }
         }
 
         [Fact]
-        public void Device4ReadsAReplyWithoutACodeAsNoAnswer()
+        public void Device4TimesOutThenReadsAReplyWithoutACodeAsNoAnswer()
         {
             TcpListener terminal = new TcpListener(IPAddress.Loopback, 0);
             terminal.Start();
             new Thread(() =>
             {
+                // The first payment's link is never answered, the second's a second later.
+                using (TcpClient silent = terminal.AcceptTcpClient())
                 using (TcpClient client = terminal.AcceptTcpClient())
                 {
                     client.GetStream().Read(new byte[500], 0, 500);
+                    Thread.Sleep(1000);
                     byte[] reply = Encoding.ASCII.GetBytes("0004ABCD");
                     client.GetStream().Write(reply, 0, reply.Length);
                 }
@@ -115,7 +139,10 @@ namespace ValdaLor.Tests
             using (Running pos = Running.Program("4", "1", "1", "127.0.0.1:" + ((IPEndPoint)terminal.LocalEndpoint).Port, ""))
             {
                 pos.Send("5000");
-                pos.Expect("پاسخی از دستگاه دریافت نشد");
+                pos.Expect(LinkError, 75);
+                // The next payment closes the unanswered link and is answered on its own.
+                pos.Send("5000");
+                pos.Expect(NoAnswer);
             }
             terminal.Stop();
         }

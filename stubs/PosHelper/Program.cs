@@ -61,26 +61,19 @@ namespace PosHelper
                 foreach (string file in Directory.GetFiles(requestDir, "LocalRequest*.txt"))
                 {
                     // Pos writes the request in one piece, so an empty file is still being written.
-                    string request = File.ReadAllText(file);
-                    if (request.Length == 0)
+                    string text = File.ReadAllText(file);
+                    if (text.Length == 0)
                         continue;
                     File.Delete(file);
-                    Console.WriteLine("request: " + request);
-                    string answer = Value(request, "connTyp") == "TCPIP"
-                        ? Sale(Value(request, "ip") + ":" + Value(request, "port"), null, Value(request, "amount"))
-                        : Sale(null, Value(request, "com"), Value(request, "amount"));
+                    Console.WriteLine("request: " + text);
+                    XElement request = XElement.Parse(text);
+                    string answer = request.Element("connTyp").Value == "TCPIP"
+                        ? Sale(request.Element("ip").Value + ":" + request.Element("port").Value, null, request.Element("amount").Value)
+                        : Sale(null, request.Element("com").Value, request.Element("amount").Value);
                     File.WriteAllText(Path.Combine(answerDir, Path.GetFileName(file)), answer + "<pcpos_status></pcpos_status>");
                 }
                 Thread.Sleep(200);
             }
-        }
-
-        /// <summary>The text after the tag, up to the next tag: Pos leaves some of its tags open.</summary>
-        static string Value(string request, string tag)
-        {
-            int start = request.IndexOf("<" + tag + ">") + tag.Length + 2;
-            int end = request.IndexOf('<', start);
-            return request.Substring(start, (end < 0 ? request.Length : end) - start);
         }
     }
 }

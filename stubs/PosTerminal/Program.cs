@@ -71,8 +71,12 @@ namespace PosTerminal
                         : new Dictionary<string, string> { { "resCode", "107" }, { "resMsg", "Insufficient balance" } }) + "\n";
                 }
                 Console.WriteLine("answer: " + reply.TrimEnd());
+                // The answer goes out in two pieces, as a terminal's may, so a reader must wait for
+                // all of it.
                 byte[] data = Encoding.UTF8.GetBytes(reply);
-                stream.Write(data, 0, data.Length);
+                stream.Write(data, 0, data.Length / 2);
+                Thread.Sleep(200);
+                stream.Write(data, data.Length / 2, data.Length - data.Length / 2);
             }
         }
 

@@ -46,9 +46,8 @@ namespace PosInterface
 
     public class PCPos
     {
-        // The handler that takes each listen port's requests: the newest one given for that port.
-        private static readonly Dictionary<int, ITransactionDoneHandler> Handlers = new Dictionary<int, ITransactionDoneHandler>();
         private readonly int listenPort;
+        private ITransactionDoneHandler handler;
         private string lan;
         private string com;
         private int baudRate;
@@ -60,13 +59,7 @@ namespace PosInterface
 
         public void ListenPos(ITransactionDoneHandler handler)
         {
-            lock (Handlers)
-            {
-                bool listening = Handlers.ContainsKey(this.listenPort);
-                Handlers[this.listenPort] = handler;
-                if (listening)
-                    return;
-            }
+            this.handler = handler;
             try
             {
                 TcpListener listener = new TcpListener(IPAddress.Any, this.listenPort);
@@ -99,13 +92,10 @@ namespace PosInterface
                 while ((line = reader.ReadLine()) != null)
                 {
                     Dictionary<string, string> request = JsonConvert.DeserializeObject<Dictionary<string, string>>(line);
-                    ITransactionDoneHandler handler;
-                    lock (Handlers)
-                        handler = Handlers[this.listenPort];
                     if (request["msgType"] == "title")
-                        writer.WriteLine(JsonConvert.SerializeObject(handler.OnTitleRequest()));
+                        writer.WriteLine(JsonConvert.SerializeObject(this.handler.OnTitleRequest()));
                     else if (request["msgType"] == "inquiry")
-                        handler.OnPosInquiryRequest(request["data"], ip);
+                        this.handler.OnPosInquiryRequest(request["data"], ip);
                 }
             }
         }

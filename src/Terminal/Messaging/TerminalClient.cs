@@ -254,7 +254,7 @@ namespace Terminal.Messaging
                         // pair is then wrapped in its own EXTRA_DATA entry with the inner length.
                         _checksumDataStr = _checksumDataStr +
                             "EXTRA_KEY".PadLeft(2, ' ') + m[0].Length.ToString().PadLeft(3, '0') + m[0] +
-                            "DEVICE_ID".PadLeft(2, ' ') + m[1].Length.ToString().PadLeft(3, '0') + m[1];
+                            "EXTRA_VALUE".PadLeft(2, ' ') + m[1].Length.ToString().PadLeft(3, '0') + m[1];
 
                         _tlv = _tlv + "EXTRA_DATA".PadLeft(2, ' ') + _checksumDataStr.Length.ToString().PadLeft(3, '0') + _checksumDataStr;
 
@@ -345,6 +345,9 @@ namespace Terminal.Messaging
                 Console.WriteLine("PortDoWork Error:" + ex.Message);
                 if (srlPort != null)
                     this.srlPort.Close();
+                // The failure is reported as an empty reply, so the caller is not left waiting.
+                get_Reply().RawResponse = "";
+                SetProcessCompleted(get_Reply().RawResponse);
             }
         }
         void TcpClientDoWork()
@@ -366,19 +369,34 @@ namespace Terminal.Messaging
                 Console.WriteLine("TcpClientDoWork Error:" + ex.Message);
                 if (tcpClientEMV != null)
                     tcpClientEMV.Close();
+                get_Reply().RawResponse = "";
+                SetProcessCompleted(get_Reply().RawResponse);
             }
         }
 
         void ReadTcpDataPos(System.Net.Sockets.NetworkStream stream)
         {
             Byte[] data = new Byte[500];
-            // A single Read takes at most 500 bytes. A reply split across packets arrives only in
-            // part, and the unused buffer stays as zero bytes inside RawResponse.
-            stream.Read(data, 0, 500);
+            // Reads go on until the four-digit length and the body it announces are in hand, the
+            // terminal closes the link or 500 bytes are taken; only the bytes read reach RawResponse.
+            int count = 0, n, len;
+            try
+            {
+                while ((count < 4 || (int.TryParse(Encoding.ASCII.GetString(data, 0, 4), out len) && count < 4 + len))
+                    && (n = stream.Read(data, count, 500 - count)) > 0)
+                    count += n;
+            }
+            catch (Exception ex)
+            {
+                // The link can break before the reply, as when a later Send closes it; only the
+                // later send's reply is then reported.
+                Console.WriteLine("ReadTcpDataPos Error:" + ex.Message);
+                return;
+            }
 
-            get_Reply().RawResponse = System.Text.Encoding.ASCII.GetString(data);
+            get_Reply().RawResponse = System.Text.Encoding.ASCII.GetString(data, 0, count);
             SetProcessCompleted(get_Reply().RawResponse);
-            tcpClientEMV.Close();
+            stream.Close();
         }
         private void ReceivedDataFromSerialPort(object sender, System.IO.Ports.SerialDataReceivedEventArgs e)
         {

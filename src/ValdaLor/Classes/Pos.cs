@@ -37,6 +37,7 @@ namespace ValdaLor.Classes
         static int FileCounter2 = 0;
         PcPosFactory _Ssp1126Pos;
         PCPos _PCPOS;
+        int PCPosPort = 17000;
         TerminalClient _BCTS;
         System.Windows.Forms.Timer Tmr;
         SynchronizationContext UiContext;
@@ -57,8 +58,8 @@ namespace ValdaLor.Classes
             this.Tmr.Tick += this.Tmr_Tick;
             this._Ssp1126Pos = new SSP1126.PcPos.BaseClasses.PcPosFactory();
             this._Ssp1126Pos.PosResultReceived += this._Ssp1126Pos_PosResultReceived;
-            // A listener is set up here on port 17000 by default; PosTypeIPCPos replaces it on
-            // every payment with one bound to the port given in IP.
+            // A listener is set up here on port 17000 by default; PosTypeIPCPos replaces it with
+            // one bound to the port given in IP when that port differs.
             this._PCPOS = new PCPos(17000);
             this._PCPOS.ListenPos(this);
 
@@ -256,7 +257,10 @@ namespace ValdaLor.Classes
                 Com = "11111111";
             // The watcher looks only at the executable's folder and at the single output file
             // name, so the helper program must write OutputFile there for the result to be picked
-            // up.
+            // up. The previous payment's watcher is released first, so it can't answer again when
+            // its file name comes round.
+            if (PosFolderWatcher != null)
+                PosFolderWatcher.Dispose();
             PosFolderWatcher = new FileSystemWatcher()
             {
                 Path = Path.GetDirectoryName(Application.ExecutablePath),
@@ -356,14 +360,16 @@ namespace ValdaLor.Classes
         }
         private void PosTypeIPCPos(double price)
         {
-            // A new PCPos is built for each payment so that the listen port follows a port given
-            // in the IP field, defaulting to 17000.
+            // A new PCPos is built when the port given in the IP field, defaulting to 17000,
+            // differs from the one listened on, so the listen port follows it; a port that is
+            // already listened on is kept, not bound a second time.
             string[] ip = getIpPort(IP);
-            if (ip.Length > 1)
-                _PCPOS = new PCPos(int.Parse(ip[1]));
-            else
-                _PCPOS = new PCPos(17000);
-            _PCPOS.ListenPos(this);
+            int port = ip.Length > 1 ? int.Parse(ip[1]) : 17000;
+            if (port != this.PCPosPort)
+            {
+                _PCPOS = new PCPos(this.PCPosPort = port);
+                _PCPOS.ListenPos(this);
+            }
 
             if (this.ConType == 1)
             {
@@ -413,8 +419,7 @@ namespace ValdaLor.Classes
                 System.Net.Sockets.TcpClient client = null;
                 try
                 {
-                    // The response is read once into a 10025-byte buffer, so a reply split across
-                    // TCP segments, or longer than the buffer, is not fully read.
+                    // The response is read into a 10025-byte buffer, so a longer reply is cut.
                     System.Net.ServicePointManager.Expect100Continue = false;
                     Byte[] bytesReceived = new Byte[10025];
                     string[] ip = getIpPort(IP);
@@ -438,10 +443,16 @@ namespace ValdaLor.Classes
                     // The read waits up to 180 seconds, since the customer has to complete the
                     // card step on the terminal before it answers.
                     stream.ReadTimeout = 180000;
-                    stream.Read(bytesReceived, 0, bytesReceived.Length);
-                    // The unused zero bytes after the reply are decoded as well. Any failure,
-                    // including bad JSON, falls through to the generic error message.
-                    Dictionary<string, string> result = JsonConvert.DeserializeObject <Dictionary<string, string>>(System.Text.Encoding.UTF8.GetString(bytesReceived));
+                    // Reads go on until the reply ends with its closing brace or the link closes.
+                    int count = 0, n;
+                    while ((n = stream.Read(bytesReceived, count, bytesReceived.Length - count)) > 0)
+                    {
+                        count += n;
+                        if (System.Text.Encoding.UTF8.GetString(bytesReceived, 0, count).TrimEnd().EndsWith("}"))
+                            break;
+                    }
+                    // Any failure, including bad JSON, falls through to the generic error message.
+                    Dictionary<string, string> result = JsonConvert.DeserializeObject <Dictionary<string, string>>(System.Text.Encoding.UTF8.GetString(bytesReceived, 0, count));
                     string m = "";
                     foreach(KeyValuePair<string, string> kvp in result)
                     { if (kvp.Key == "resCode") m = kvp.Value; };
@@ -539,7 +550,9 @@ namespace ValdaLor.Classes
                 // same clock time produce the same name.
                 string s = "LocalRequest" + DateTime.Now.ToString("yyMMddhhmmssfff") + ".txt";
                 // The watcher looks in wDir for a file with the request's name, so the result is
-                // expected under that same file name.
+                // expected under that same file name. The previous request's watcher is released.
+                if (this.SadadFolderWatcher != null)
+                    this.SadadFolderWatcher.Dispose();
                 this.SadadFolderWatcher = new FileSystemWatcher()
                 {
                     Path = this.wDir,
@@ -554,12 +567,12 @@ namespace ValdaLor.Classes
                     string[] ip = getIpPort(IP);
                     if (ip.Length > 1)
                     {
-                        o += "<ip>" + ip[0];
-                        o += "<port>" + ip[1];
+                        o += "<ip>" + ip[0] + "</ip>";
+                        o += "<port>" + ip[1] + "</port>";
                     }
                     else
                     {
-                        o += "<ip>" + IP;
+                        o += "<ip>" + IP + "</ip>";
                         // Without an explicit port, 1824 is used.
                         o += "<port>1824</port>";
                     }
@@ -567,8 +580,9 @@ namespace ValdaLor.Classes
                 else
                 {
                     o += "</amount><connTyp>COM</connTyp>";
-                    o += "<com>" + this.Com;
+                    o += "<com>" + this.Com + "</com>";
                 }
+                o += "</request>";
                 // The request is written to SadaBaseDir; the helper there is expected to answer in
                 // wDir.
                 StreamWriter writer = new StreamWriter(Path.Combine(this.SadaBaseDir, s));
