@@ -60,7 +60,7 @@ namespace ValdaLor.Classes
             this._Ssp1126Pos.PosResultReceived += this._Ssp1126Pos_PosResultReceived;
             // A listener is set up here on port 17000 by default; PosTypeIPCPos replaces it with
             // one bound to the port given in IP when that port differs.
-            this._PCPOS = new PCPos(17000);
+            this._PCPOS = new PCPos(this.PCPosPort);
             this._PCPOS.ListenPos(this);
 
             this._BCTS = new TerminalClient();
