@@ -12,7 +12,7 @@ namespace Terminal.Messaging
         System.IO.Ports.SerialPort srlPort;
         System.Net.Sockets.TcpClient tcpClientEMV;
 
-        byte[] PositiveRequest;
+        byte[] RequestBytes;
         public delegate void ResponseHandler(string response);
         ResponseHandler ProcessCompleted;
 
@@ -244,7 +244,7 @@ namespace Terminal.Messaging
                 set_ExtraData(get_ExtraData().Replace("\r\n", "<lf>"));
                 foreach (string s in get_ExtraData().Split('\n'))
                 {
-                    string _checksumDataStr = "";
+                    string _extraDataStr = "";
                     string[] m = s.Split('=');
                     // Only lines with exactly one '=' are sent; lines with no '=' or with more
                     // than one are dropped silently.
@@ -252,11 +252,11 @@ namespace Terminal.Messaging
                     {
                         // Each pair becomes an inner key entry and an inner value entry, and that
                         // pair is then wrapped in its own EXTRA_DATA entry with the inner length.
-                        _checksumDataStr = _checksumDataStr +
+                        _extraDataStr = _extraDataStr +
                             "EXTRA_KEY".PadLeft(2, ' ') + m[0].Length.ToString().PadLeft(3, '0') + m[0] +
                             "EXTRA_VALUE".PadLeft(2, ' ') + m[1].Length.ToString().PadLeft(3, '0') + m[1];
 
-                        _tlv = _tlv + "EXTRA_DATA".PadLeft(2, ' ') + _checksumDataStr.Length.ToString().PadLeft(3, '0') + _checksumDataStr;
+                        _tlv = _tlv + "EXTRA_DATA".PadLeft(2, ' ') + _extraDataStr.Length.ToString().PadLeft(3, '0') + _extraDataStr;
 
 
                     }
@@ -267,18 +267,18 @@ namespace Terminal.Messaging
                 set_ExtraSeries(get_ExtraSeries().Replace("\r\n", "<lf>"));
                 foreach (string s in get_ExtraSeries().Split('\n'))
                 {
-                    string _hashDataStr = "";
+                    string _seriesDataStr = "";
                     string[] m = s.Split('=');
                     if (m.Length == 2)
                     {
-                        _hashDataStr = _hashDataStr +
+                        _seriesDataStr = _seriesDataStr +
                             "SERIES_KEY".PadLeft(2, ' ') + m[0].Length.ToString().PadLeft(3, '0') + m[0] +
                             "SERIES_VALUE".PadLeft(2, ' ') + m[1].Length.ToString().PadLeft(3, '0') + m[1];
 
                         // The same inner series block is appended twice, once under SERIES_DATA
                         // and once under SERIES_DATA_COPY, with identical lengths.
-                        _tlv = _tlv + "SERIES_DATA".PadLeft(2, ' ') + _hashDataStr.Length.ToString().PadLeft(3, '0') + _hashDataStr +
-                            "SERIES_DATA_COPY".PadLeft(2, ' ') + _hashDataStr.Length.ToString().PadLeft(3, '0') + _hashDataStr;
+                        _tlv = _tlv + "SERIES_DATA".PadLeft(2, ' ') + _seriesDataStr.Length.ToString().PadLeft(3, '0') + _seriesDataStr +
+                            "SERIES_DATA_COPY".PadLeft(2, ' ') + _seriesDataStr.Length.ToString().PadLeft(3, '0') + _seriesDataStr;
 
 
                     }
@@ -307,7 +307,7 @@ namespace Terminal.Messaging
             // The entries are rebuilt from the current field values before every send, so setters
             // called after a send take effect on the next one.
             ResetTLV();
-            PositiveRequest = GetRequestASCII();
+            RequestBytes = GetRequestASCII();
 
             if (get_TransportKind() == TransportKind.Network)
                 TcpClientDoWork();
@@ -337,7 +337,7 @@ namespace Terminal.Messaging
                 // request is not read as this one's reply.
                 this.srlPort.DiscardInBuffer();
                 this.srlPort.DiscardOutBuffer();
-                this.srlPort.Write(PositiveRequest, 0, PositiveRequest.Length);
+                this.srlPort.Write(RequestBytes, 0, RequestBytes.Length);
 
             }
             catch (Exception ex)
@@ -359,7 +359,7 @@ namespace Terminal.Messaging
                 tcpClientEMV = new System.Net.Sockets.TcpClient(get_HostName(), get_Port());
                 var stream = tcpClientEMV.GetStream();
 
-                stream.Write(PositiveRequest, 0, PositiveRequest.Length);
+                stream.Write(RequestBytes, 0, RequestBytes.Length);
                 // The reply is read on a separate thread, so Send returns before any response
                 // arrives and listeners are called on that thread, not the UI thread.
                 new System.Threading.Thread(() => ReadTcpDataPos(stream)).Start();
@@ -402,23 +402,23 @@ namespace Terminal.Messaging
         {
             // Show all the incoming data in the port's buffer
 
-            string _resopnse = "";
+            string _response = "";
             // The reply is collected until the four-digit length prefix is in hand. These loops
             // spin without waiting, and they keep going if the device sends fewer bytes than
             // announced.
-            while (_resopnse.Length < 4)
-                _resopnse += srlPort.ReadExisting();
+            while (_response.Length < 4)
+                _response += srlPort.ReadExisting();
 
             // The prefix must be digits or int.Parse throws inside the event handler. The
             // comparison counts the prefix itself within Len, while the request's prefix does not
             // count itself.
-            int Len = int.Parse(_resopnse.Substring(0, 4));
+            int Len = int.Parse(_response.Substring(0, 4));
 
-            while (_resopnse.Length < Len)
-                _resopnse += srlPort.ReadExisting();
+            while (_response.Length < Len)
+                _response += srlPort.ReadExisting();
 
-            Console.WriteLine("Serial RX =" + _resopnse);
-            get_Reply().RawResponse = _resopnse;
+            Console.WriteLine("Serial RX =" + _response);
+            get_Reply().RawResponse = _response;
             SetProcessCompleted(get_Reply().RawResponse);
 
 
