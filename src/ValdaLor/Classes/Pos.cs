@@ -43,8 +43,8 @@ namespace ValdaLor.Classes
         SynchronizationContext UiContext;
         FileSystemWatcher PosFolderWatcher;
         FileSystemWatcher SadadFolderWatcher;
-        private string SadaBaseDir = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "pos", "sadad", "request");
-        private string wDir = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "pos", "sadad", "response");
+        private string SadadRequestDir = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "pos", "sadad", "request");
+        private string SadadResponseDir = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "pos", "sadad", "response");
         public delegate void ResultReceivedHandler(string res);
         public event ResultReceivedHandler ResultReceived;
         public Pos() : this(0, "") { }
@@ -549,13 +549,13 @@ namespace ValdaLor.Classes
                 // collide. "hh" is a 12-hour clock, so a morning and an evening request at the
                 // same clock time produce the same name.
                 string s = "LocalRequest" + DateTime.Now.ToString("yyMMddhhmmssfff") + ".txt";
-                // The watcher looks in wDir for a file with the request's name, so the result is
+                // The watcher looks in SadadResponseDir for a file with the request's name, so the result is
                 // expected under that same file name. The previous request's watcher is released.
                 if (this.SadadFolderWatcher != null)
                     this.SadadFolderWatcher.Dispose();
                 this.SadadFolderWatcher = new FileSystemWatcher()
                 {
-                    Path = this.wDir,
+                    Path = this.SadadResponseDir,
                     Filter = Path.GetFileName(s),
                     EnableRaisingEvents = true
                 };
@@ -583,9 +583,9 @@ namespace ValdaLor.Classes
                     o += "<com>" + this.Com + "</com>";
                 }
                 o += "</request>";
-                // The request is written to SadaBaseDir; the helper there is expected to answer in
-                // wDir.
-                StreamWriter writer = new StreamWriter(Path.Combine(this.SadaBaseDir, s));
+                // The request is written to SadadRequestDir; the helper there is expected to answer in
+                // SadadResponseDir.
+                StreamWriter writer = new StreamWriter(Path.Combine(this.SadadRequestDir, s));
                 writer.Write(o);
                 writer.Close();
             });
