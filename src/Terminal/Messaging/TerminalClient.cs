@@ -324,7 +324,7 @@ namespace Terminal.Messaging
                 if (srlPort == null)
                 {
                     this.srlPort = new System.IO.Ports.SerialPort(get_PortName(), 19200, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One);
-                    this.srlPort.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(this.ReceivedDataFromSerialPort);
+                    this.srlPort.DataReceived += this.ReceivedDataFromSerialPort;
                     this.srlPort.RtsEnable = false;
                     this.srlPort.DtrEnable = false;
                     srlPort.ReadTimeout = 12000;
@@ -383,7 +383,7 @@ namespace Terminal.Messaging
             try
             {
                 while ((count < 4 || (int.TryParse(Encoding.ASCII.GetString(data, 0, 4), out len) && count < 4 + len))
-                    && (n = stream.Read(data, count, 500 - count)) > 0)
+                    && (n = stream.Read(data, count, data.Length - count)) > 0)
                     count += n;
             }
             catch (Exception ex)

@@ -64,7 +64,7 @@ namespace ValdaLor.Classes
             this._PCPOS.ListenPos(this);
 
             this._BCTS = new TerminalClient();
-            this._BCTS.add_ResponseReceived(new TerminalClient.ResponseHandler(this.OnBCTS));
+            this._BCTS.add_ResponseReceived(this.OnBCTS);
         }
 
         public static Pos CurrentPos;
@@ -616,8 +616,7 @@ namespace ValdaLor.Classes
                 }
                 catch (Exception ex)
                 {
-                    r = ex.Message;
-                    this.HandlePosResultReceived(r);
+                    this.HandlePosResultReceived(ex.Message);
                 }
             }
             finally
