@@ -549,8 +549,9 @@ namespace ValdaLor.Classes
                 // collide. "hh" is a 12-hour clock, so a morning and an evening request at the
                 // same clock time produce the same name.
                 string s = "LocalRequest" + DateTime.Now.ToString("yyMMddhhmmssfff") + ".txt";
-                // The watcher looks in SadadResponseDir for a file with the request's name, so the result is
-                // expected under that same file name. The previous request's watcher is released.
+                // The watcher looks in SadadResponseDir for a file with the request's name, so the
+                // result is expected under that same file name. The previous request's watcher is
+                // released.
                 if (this.SadadFolderWatcher != null)
                     this.SadadFolderWatcher.Dispose();
                 this.SadadFolderWatcher = new FileSystemWatcher()
@@ -583,8 +584,8 @@ namespace ValdaLor.Classes
                     o += "<com>" + this.Com + "</com>";
                 }
                 o += "</request>";
-                // The request is written to SadadRequestDir; the helper there is expected to answer in
-                // SadadResponseDir.
+                // The request is written to SadadRequestDir; the helper there is expected to answer
+                // in SadadResponseDir.
                 StreamWriter writer = new StreamWriter(Path.Combine(this.SadadRequestDir, s));
                 writer.Write(o);
                 writer.Close();
